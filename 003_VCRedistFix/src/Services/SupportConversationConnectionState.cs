@@ -1,0 +1,18 @@
+using PaymentClient.CSharp;
+using PaymentService.Contracts;
+using System.Text.Json;
+
+namespace VCRedistFix.Services;
+
+/// <summary>
+/// Disconnected is member zero, so an unset state defaults to Disconnected.
+/// </summary>
+public enum SupportConversationConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting,
+    Closed,
+    Faulted
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace VCRedistFix.Views;
+
+public partial class JunkFileSummaryView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML.
+    /// </summary>
+    public JunkFileSummaryView()
+    {
+        InitializeComponent();
+    }
+}
