@@ -1,0 +1,6 @@
+namespace PaymentServer;
+
+public static class Program
+{
+    public static void Main() { }
+}

@@ -1,0 +1,6 @@
+namespace SupportServer;
+
+public static class Program
+{
+    public static void Main() { }
+}
