@@ -1,0 +1,11 @@
+namespace VCRedistFix.Services;
+
+public sealed class SupportConversationMessageReceivedEventArgs : EventArgs
+{
+    public SupportConversationMessageReceivedEventArgs(SupportConversationMessageDto message)
+    {
+        Message = message;
+    }
+
+    public SupportConversationMessageDto Message { get; }
+}
