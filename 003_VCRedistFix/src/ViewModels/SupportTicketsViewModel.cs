@@ -905,7 +905,7 @@ public sealed partial class SupportTicketsViewModel : ObservableObject
             }
 
             attachment.IsPreviewLoading = true;
-            attachment.PreviewLoadText = "鍥剧墖鍔犺浇涓?..";
+            attachment.PreviewLoadText = "图片加载中...";
             _ = CacheSupportImageAsync(attachment, imageUrl, cachePath);
         }
     }
