@@ -67,6 +67,7 @@ public partial class GameScanViewModel : ObservableObject
     private bool _isDiscovering;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EmptyStateMessage))]
     private bool _hasScanResult;
 
     [ObservableProperty]
@@ -82,6 +83,7 @@ public partial class GameScanViewModel : ObservableObject
     private IReadOnlyList<string> _scannedModulePaths = Array.Empty<string>();
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(EmptyStateMessage))]
     private bool _hasIssues;
 
     [ObservableProperty]
@@ -389,6 +391,8 @@ public partial class GameScanViewModel : ObservableObject
                 // clears the selection instead of silently narrowing it.
                 if (matchingPreviousCandidates.Length > 0 && matchingPreviousCandidates.Length == previousPaths.Count)
                 {
+                    // Discovery has ended here; SetCandidateSelection ignores calls while IsDiscovering is set.
+                    IsDiscovering = false;
                     SetCandidateSelection(matchingPreviousCandidates);
                 }
                 else
