@@ -35,6 +35,9 @@ namespace VCRedistFix.Services
         [JsonPropertyName("message_type")]
         public string MessageType { get; init; } = "text";
 
+        [JsonPropertyName("title")]
+        public string? Title { get; init; }
+
         [JsonPropertyName("content")]
         public string Content { get; init; } = string.Empty;
 
