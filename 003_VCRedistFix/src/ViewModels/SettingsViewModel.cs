@@ -29,7 +29,7 @@ public partial class SettingsViewModel : ObservableObject
         _enableDetailedLogging = true;
         _startWithWindows = true;
         _minimizeToTray = true;
-        _resourcesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "", "vcredist");
+        _resourcesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "vcredist");
         _logPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "DLLDoctor",
