@@ -59,9 +59,12 @@ public class GameDependencyScanService : IGameDependencyScanService
 
     private GameDependencyScanResult Scan(IReadOnlyList<string> executablePaths, CancellationToken cancellationToken)
     {
-        // Every path is validated again: a file accepted at selection may have been replaced.
+        var incompleteReasons = new List<string>();
+        var modulePaths = new List<(string Path, bool IsExecutable)>();
+        var seenModules = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var executables = new List<string>();
         var gameDirectories = new List<string>();
+        // Every path is validated again: a file accepted at selection may have been replaced.
         foreach (var path in executablePaths)
         {
             var validation = GameExecutableValidator.Validate(path);
@@ -75,24 +78,16 @@ public class GameDependencyScanService : IGameDependencyScanService
                 };
             }
 
-            if (!executables.Contains(validation.NormalizedPath, StringComparer.OrdinalIgnoreCase))
+            if (seenModules.Add(validation.NormalizedPath))
             {
                 executables.Add(validation.NormalizedPath);
+                modulePaths.Add((validation.NormalizedPath, true));
             }
 
             if (!gameDirectories.Contains(validation.GameDirectory, StringComparer.OrdinalIgnoreCase))
             {
                 gameDirectories.Add(validation.GameDirectory);
             }
-        }
-
-        var incompleteReasons = new List<string>();
-        var modulePaths = new List<(string Path, string GameDirectory, bool IsExecutable)>();
-        var seenModules = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var executable in executables)
-        {
-            seenModules.Add(executable);
-            modulePaths.Add((executable, Path.GetDirectoryName(executable)!, true));
         }
 
         foreach (var directory in gameDirectories)
@@ -103,7 +98,7 @@ public class GameDependencyScanService : IGameDependencyScanService
                 {
                     if (seenModules.Add(dll))
                     {
-                        modulePaths.Add((dll, directory, false));
+                        modulePaths.Add((dll, false));
                     }
                 }
             }
@@ -123,7 +118,7 @@ public class GameDependencyScanService : IGameDependencyScanService
         var resolutions = new List<GameDependencyResolution>();
         var issues = new List<GameDependencyIssue>();
         var dependencyChecks = new Dictionary<string, (GameDependencyResolutionStatus Status, string? Failure)>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (modulePath, gameDirectory, isExecutable) in modulePaths)
+        foreach (var (modulePath, isExecutable) in modulePaths)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var moduleName = Path.GetFileName(modulePath);
@@ -158,21 +153,12 @@ public class GameDependencyScanService : IGameDependencyScanService
                 continue;
             }
 
-            var moduleDirectory = Path.GetDirectoryName(modulePath)!;
+            // Only top-level DLLs are read, so a module's own folder is its game folder.
             var systemDirectories = GetSystemDirectories(data.Machine);
-            var searchDirectories = new List<string> { moduleDirectory };
-            if (!searchDirectories.Contains(gameDirectory, StringComparer.OrdinalIgnoreCase))
-            {
-                searchDirectories.Add(gameDirectory);
-            }
-
-            foreach (var directory in systemDirectories ?? Array.Empty<string>())
-            {
-                if (!searchDirectories.Contains(directory, StringComparer.OrdinalIgnoreCase))
-                {
-                    searchDirectories.Add(directory);
-                }
-            }
+            var searchDirectories = new[] { Path.GetDirectoryName(modulePath)! }
+                .Concat(systemDirectories ?? Array.Empty<string>())
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
 
             var seenImports = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var import in data.Imports)
@@ -360,7 +346,7 @@ public class GameDependencyScanService : IGameDependencyScanService
             return "属于 Visual C++ 运行库，请到运行库修复页安装或修复 VC++ 运行库后重新扫描。";
         }
 
-        if (name.StartsWith("d3dx") || name.StartsWith("d3dcompiler") || name.StartsWith("xinput") || name.StartsWith("xaudio") || name.StartsWith("x3daudio") || name.StartsWith("d3d") || name == "dxgi.dll")
+        if (name.StartsWith("xinput") || name.StartsWith("xaudio") || name.StartsWith("x3daudio") || name.StartsWith("d3d") || name == "dxgi.dll")
         {
             return "属于 DirectX 组件，请到 DirectX 修复页检查；旧版组件需安装 Microsoft DirectX End-User Runtimes (June 2010)。";
         }
