@@ -160,6 +160,14 @@ public class SystemInsightsService : ISystemInsightsService
     private static SystemInsightDetails Unavailable(string reason)
         => new(0, Array.Empty<SystemIssue>(), true, scanStatus: SystemInsightScanStatus.Unavailable, scanStatusMessage: reason);
 
+    /// <summary>
+    /// Completed, or PartiallyCompleted with the reason when one is given.
+    /// </summary>
+    private static SystemInsightDetails Details(List<SystemIssue> issues, string? partialReason)
+        => new(issues.Count, issues, true,
+            scanStatus: partialReason is null ? SystemInsightScanStatus.Completed : SystemInsightScanStatus.PartiallyCompleted,
+            scanStatusMessage: partialReason);
+
     #region Event logs
 
     [SupportedOSPlatform("windows")]
@@ -252,12 +260,14 @@ public class SystemInsightsService : ISystemInsightsService
         }
 
         var issues = new List<SystemIssue>();
+        var allEvents = applicationEvents.Select(entry => (Log: "Application", Entry: entry))
+            .Concat(systemEvents.Select(entry => (Log: "System", Entry: entry)))
+            .ToList();
         foreach (var (code, meaning, direction) in KnownErrorCodes)
         {
             // The code may be written with or without 0x, e.g. "c0000005" in crash events.
             var pattern = new Regex($"(?<![0-9a-f])(0x)?{code[2..]}(?![0-9a-f])", RegexOptions.IgnoreCase);
-            var matches = applicationEvents.Select(entry => (Log: "Application", Entry: entry))
-                .Concat(systemEvents.Select(entry => (Log: "System", Entry: entry)))
+            var matches = allEvents
                 .Where(item => pattern.IsMatch(item.Entry.Message) || item.Entry.Properties.Any(pattern.IsMatch));
             foreach (var group in matches.GroupBy(item => (item.Log, item.Entry.Provider)))
             {
@@ -280,28 +290,13 @@ public class SystemInsightsService : ISystemInsightsService
             errors.Add($"仅检查了每个日志最近 {MaxEventsPerQuery} 条事件");
         }
 
-        return errors.Count == 0
-            ? new SystemInsightDetails(issues.Count, issues, true)
-            : new SystemInsightDetails(issues.Count, issues, true,
-                scanStatus: SystemInsightScanStatus.PartiallyCompleted,
-                scanStatusMessage: string.Join("；", errors) + "。");
+        return Details(issues, errors.Count == 0 ? null : string.Join("；", errors) + "。");
     }
 
     private static SystemInsightDetails EventDetails(List<SystemIssue> issues, string logName, bool truncated, string? error)
-    {
-        if (error is not null)
-        {
-            return new SystemInsightDetails(issues.Count, issues, true,
-                scanStatus: SystemInsightScanStatus.PartiallyCompleted,
-                scanStatusMessage: $"{logName} 事件日志读取中断：{error}");
-        }
-
-        return truncated
-            ? new SystemInsightDetails(issues.Count, issues, true,
-                scanStatus: SystemInsightScanStatus.PartiallyCompleted,
-                scanStatusMessage: $"仅检查了 {logName} 日志最近 {MaxEventsPerQuery} 条事件。")
-            : new SystemInsightDetails(issues.Count, issues, true);
-    }
+        => Details(issues, error is not null
+            ? $"{logName} 事件日志读取中断：{error}"
+            : truncated ? $"仅检查了 {logName} 日志最近 {MaxEventsPerQuery} 条事件。" : null);
 
     /// <summary>
     /// Newest first. Failures are returned in error rather than thrown, together with whatever
@@ -426,11 +421,7 @@ public class SystemInsightsService : ISystemInsightsService
             ScanAppPaths(currentUser, "HKCU", issues, unreadable);
         }
 
-        return unreadable.Count == 0
-            ? new SystemInsightDetails(issues.Count, issues, true)
-            : new SystemInsightDetails(issues.Count, issues, true,
-                scanStatus: SystemInsightScanStatus.PartiallyCompleted,
-                scanStatusMessage: $"{unreadable.Count} 个注册表项无法读取，例如 {unreadable[0]}。");
+        return Details(issues, unreadable.Count == 0 ? null : $"{unreadable.Count} 个注册表项无法读取，例如 {unreadable[0]}。");
     }
 
     [SupportedOSPlatform("windows")]
@@ -835,13 +826,14 @@ public class SystemInsightsService : ISystemInsightsService
         }
 
         var isPartial = partialReason is not null;
+        var results = JunkCategories.ToDictionary(category => category, CategoryResult);
         var summary = new JunkFileScanSummary(
             items.Values.Sum(list => list.Count),
             countsAvailable: true,
             countsUnavailableReason: null,
-            CategoryResult(JunkFileCategory.RecommendedDeletion),
-            CategoryResult(JunkFileCategory.RecommendedRetention),
-            CategoryResult(JunkFileCategory.OptionalCleanup),
+            results[JunkFileCategory.RecommendedDeletion],
+            results[JunkFileCategory.RecommendedRetention],
+            results[JunkFileCategory.OptionalCleanup],
             isPartial,
             partialReason);
         var snapshot = new JunkFileScanSnapshot(summary, scannedDirectories.ToArray(), !isPartial, partialReason);
@@ -852,10 +844,10 @@ public class SystemInsightsService : ISystemInsightsService
             var list = items[category];
             var row = new SystemIssue
             {
-                Title = $"{JunkCategoryName(category)}：{list.Count} 个文件",
+                Title = $"{results[category].CategoryDisplayName}：{list.Count} 个文件",
                 Description = $"共 {FormatSize(list.Sum(item => item.LengthBytes ?? 0))}。" + category switch
                 {
-                    JunkFileCategory.RecommendedDeletion => "超过 24 小时未修改且未被占用的临时文件。",
+                    JunkFileCategory.RecommendedDeletion => $"超过 {MinimumJunkFileAge.TotalHours:0} 小时未修改且未被占用的临时文件。",
                     JunkFileCategory.RecommendedRetention => "正在使用、无法访问或最近修改的文件，不会被清理。",
                     _ => "转储、日志和其他临时目录文件，确认不再需要后可清理。"
                 },
@@ -880,13 +872,6 @@ public class SystemInsightsService : ISystemInsightsService
             isFinal && isPartial ? SystemInsightScanStatus.PartiallyCompleted : SystemInsightScanStatus.Completed,
             isFinal ? partialReason : null);
     }
-
-    private static string JunkCategoryName(JunkFileCategory category) => category switch
-    {
-        JunkFileCategory.RecommendedDeletion => "建议删除",
-        JunkFileCategory.RecommendedRetention => "建议保留",
-        _ => "可选清理"
-    };
 
     private static string FormatSize(long bytes) => bytes switch
     {
@@ -944,9 +929,7 @@ public class SystemInsightsService : ISystemInsightsService
 
         if (!OperatingSystem.IsWindows())
         {
-            return new SystemInsightDetails(issues.Count, issues, true,
-                scanStatus: SystemInsightScanStatus.PartiallyCompleted,
-                scanStatusMessage: "代理设置保存在 Windows 注册表中，当前系统不是 Windows，未检查代理。");
+            return Details(issues, "代理设置保存在 Windows 注册表中，当前系统不是 Windows，未检查代理。");
         }
 
         string? proxyError = null;
@@ -959,11 +942,7 @@ public class SystemInsightsService : ISystemInsightsService
             proxyError = ex.Message;
         }
 
-        return proxyError is null
-            ? new SystemInsightDetails(issues.Count, issues, true)
-            : new SystemInsightDetails(issues.Count, issues, true,
-                scanStatus: SystemInsightScanStatus.PartiallyCompleted,
-                scanStatusMessage: "无法读取代理设置：" + proxyError);
+        return Details(issues, proxyError is null ? null : "无法读取代理设置：" + proxyError);
     }
 
     /// <summary>
