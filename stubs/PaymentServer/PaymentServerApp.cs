@@ -320,15 +320,13 @@ public static class PaymentServerApp
 
     private static string OpenEnvelope(string body, string secret, string appCode, string timestamp, string nonce)
     {
-        using (var document = JsonDocument.Parse(body.Length == 0 ? "null" : body))
+        using var document = JsonDocument.Parse(body.Length == 0 ? "null" : body);
+        if (document.RootElement.ValueKind != JsonValueKind.Object || !document.RootElement.TryGetProperty("cipherText", out _))
         {
-            if (document.RootElement.ValueKind != JsonValueKind.Object || !document.RootElement.TryGetProperty("cipherText", out _))
-            {
-                return body;
-            }
+            return body;
         }
 
-        var envelope = JsonSerializer.Deserialize<EncryptedRequestEnvelope>(body, JsonOptions)!;
+        var envelope = document.RootElement.Deserialize<EncryptedRequestEnvelope>(JsonOptions)!;
         var envelopeTimestamp = envelope.Timestamp.ToString(CultureInfo.InvariantCulture);
         if (envelope.Version != "v1" || envelope.Algorithm != "AES-256-GCM" || envelope.Nonce != nonce || envelopeTimestamp != timestamp)
         {

@@ -48,6 +48,13 @@ public static class SupportServerApp
         string? DeviceOf(HttpContext context) =>
             context.Request.Headers[DeviceIdHeader].ToString() is { Length: > 0 } deviceId ? deviceId : null;
 
+        // A conversation or ticket is seen only by the device that opened it; callers hold the gate.
+        Conversation? OwnConversation(HttpContext context, long id) =>
+            conversations.TryGetValue(id, out var conversation) && conversation.DeviceId == DeviceOf(context) ? conversation : null;
+
+        Ticket? OwnTicket(HttpContext context, long id) =>
+            tickets.TryGetValue(id, out var ticket) && ticket.DeviceId == DeviceOf(context) ? ticket : null;
+
         // Sends a new conversation message to every socket open on that conversation.
         async Task PushAsync(long conversationId, Message message)
         {
@@ -121,7 +128,7 @@ public static class SupportServerApp
         {
             lock (gate)
             {
-                return conversations.TryGetValue(id, out var conversation) && conversation.DeviceId == DeviceOf(context)
+                return OwnConversation(context, id) is { } conversation
                     ? Results.Json(conversation.Messages.ToList(), JsonOptions)
                     : Fail(context, 404, "会话不存在");
             }
@@ -141,7 +148,7 @@ public static class SupportServerApp
             Message message;
             lock (gate)
             {
-                if (!conversations.TryGetValue(id, out var conversation) || conversation.DeviceId != DeviceOf(context))
+                if (OwnConversation(context, id) is not { } conversation)
                 {
                     return Fail(context, 404, "会话不存在");
                 }
@@ -172,7 +179,7 @@ public static class SupportServerApp
 
             lock (gate)
             {
-                if (!conversations.TryGetValue(id, out var conversation) || conversation.DeviceId != DeviceOf(context))
+                if (OwnConversation(context, id) is null)
                 {
                     return Fail(context, 404, "会话不存在");
                 }
@@ -274,10 +281,11 @@ public static class SupportServerApp
         {
             var pageNumber = page ?? 1;
             var size = pageSize ?? 20;
+            var deviceId = DeviceOf(context);
             lock (gate)
             {
                 var own = tickets.Values
-                    .Where(ticket => ticket.DeviceId == DeviceOf(context))
+                    .Where(ticket => ticket.DeviceId == deviceId)
                     .OrderByDescending(ticket => ticket.UpdatedAt)
                     .ThenByDescending(ticket => ticket.Id)
                     .ToList();
@@ -293,7 +301,7 @@ public static class SupportServerApp
         {
             lock (gate)
             {
-                return tickets.TryGetValue(id, out var ticket) && ticket.DeviceId == DeviceOf(context)
+                return OwnTicket(context, id) is { } ticket
                     ? Results.Json(ticket, JsonOptions)
                     : Fail(context, 404, "工单不存在");
             }
@@ -350,7 +358,7 @@ public static class SupportServerApp
 
             lock (gate)
             {
-                if (!tickets.TryGetValue(id, out var ticket) || ticket.DeviceId != DeviceOf(context))
+                if (OwnTicket(context, id) is not { } ticket)
                 {
                     return Fail(context, 404, "工单不存在");
                 }
