@@ -10,13 +10,6 @@ public sealed class ScanServicesTests : IDisposable
 
     public void Dispose() => Directory.Delete(_temp, recursive: true);
 
-    private sealed class RecordingRecycleBin : IJunkFileRecycleBin
-    {
-        public List<string> Recycled { get; } = new();
-
-        public void SendToRecycleBin(string filePath) => Recycled.Add(filePath);
-    }
-
     private string CreateFile(string relativePath, DateTime lastWriteUtc)
     {
         var path = Path.Combine(_temp, relativePath);
