@@ -92,6 +92,20 @@ public sealed class MainViewModelTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Back_from_settings_to_a_support_page_marks_it_read()
+    {
+        _main.ShowSupportChat();
+        _main.ToggleSettingsCommand.Execute(null);
+        // An agent reply that arrives while Settings is shown is counted as unread.
+        _main.SupportUnreadState.AddChatUnread();
+
+        _main.ToggleSettingsCommand.Execute(null);
+
+        Assert.Same(_main.SupportChatViewModel, _main.CurrentView);
+        Assert.Equal(0, _main.SupportUnreadState.ChatUnreadCount);
+    }
+
+    [Fact]
     public void A_busy_page_blocks_navigation_and_the_settings_toggle()
     {
         _main.NavigateToCommand.Execute("GameRepair");

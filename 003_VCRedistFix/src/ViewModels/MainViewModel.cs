@@ -449,6 +449,16 @@ namespace VCRedistFix.ViewModels
 
             CurrentView = targetView;
             CurrentViewName = viewName;
+            // A support page is marked read after the view switch, as ShowSupportChat and
+            // ShowSupportTickets do.
+            if (viewName == "SupportChat")
+            {
+                SupportChatViewModel.MarkCurrentMessagesAsRead();
+            }
+            else if (viewName == "SupportTickets")
+            {
+                SupportTicketsViewModel.MarkCurrentTicketsAsRead();
+            }
             UpdateNavigationSelection(viewName);
 
             // Settings is never remembered as the return target, otherwise toggling Settings off

@@ -440,9 +440,9 @@ public sealed partial class SupportTicketsViewModel : ObservableObject
             ReplyTitle = string.Empty;
             ReplyContent = string.Empty;
             ReplyAttachments.Clear();
-            SetReplyStatus("回复已发送。", "Success");
             // The conversation is reloaded so the sent message shows as the server stored it.
             await ShowTicketDetailAsync(SelectedTicket, CancellationToken.None);
+            SetReplyStatus("回复已发送。", "Success");
             return;
         }
         catch (Exception ex)
