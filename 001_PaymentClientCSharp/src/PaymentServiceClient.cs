@@ -243,11 +243,7 @@ public sealed class PaymentServiceClient
         var signature = ComputeHmacSha256Hex(credential.Credential, content);
 
         request.Headers.TryAddWithoutValidation("X-Client-App-Code", _credentials.AppCode);
-        if (credential.Token is null)
-        {
-            request.Headers.TryAddWithoutValidation("X-Client-App-Secret", credential.Credential);
-        }
-        else
+        if (credential.Token is not null)
         {
             request.Headers.TryAddWithoutValidation("X-Client-Token", credential.Token);
         }

@@ -75,7 +75,7 @@ public static class PaymentServerApp
                     }
                 }
             }
-            else if (appSecret.Length > 0 && headers["X-Client-App-Secret"].ToString() == appSecret)
+            else if (appSecret.Length > 0)
             {
                 secret = appSecret;
             }

@@ -137,12 +137,15 @@ public sealed class PaymentClientTests : IAsyncLifetime
         var wrong = Credentials();
         wrong.AppSecret = "wrong-secret";
 
-        var order = await CreateOrderAsync(new PaymentServiceClient(new HttpClient { BaseAddress = baseAddress }, right));
+        var sentHeaders = new List<string>();
+        var order = await CreateOrderAsync(
+            new PaymentServiceClient(new HttpClient(new RecordingHandler([], sentHeaders)) { BaseAddress = baseAddress }, right));
         var error = await Assert.ThrowsAsync<ApiException>(
             () => CreateOrderAsync(new PaymentServiceClient(new HttpClient { BaseAddress = baseAddress }, wrong)));
 
         Assert.Equal("Created", order.Status);
         Assert.Equal(401, error.HttpStatusCode);
+        Assert.DoesNotContain("right-secret", sentHeaders);
     }
 
     [Theory]
@@ -187,11 +190,12 @@ public sealed class PaymentClientTests : IAsyncLifetime
     private static Task<CreateOrderResult> CreateOrderAsync(PaymentServiceClient client) =>
         client.CreateOrderAsync(new CreateOrderRequest { SkuCode = SkuCode, PayChannel = "WECHAT_NATIVE" });
 
-    private sealed class RecordingHandler(List<string> paths) : DelegatingHandler(new HttpClientHandler())
+    private sealed class RecordingHandler(List<string> paths, List<string>? headerValues = null) : DelegatingHandler(new HttpClientHandler())
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             paths.Add(request.RequestUri!.AbsolutePath);
+            headerValues?.AddRange(request.Headers.SelectMany(header => header.Value));
             return base.SendAsync(request, cancellationToken);
         }
     }
