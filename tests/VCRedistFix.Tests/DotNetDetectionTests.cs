@@ -32,7 +32,7 @@ public class DotNetDetectionTests
         Assert.True(detection.IsAvailable);
         Assert.True(DotNetRuntimeHelper.GetNet35(detection.Versions).IsInstalled);
         Assert.False(DotNetRuntimeHelper.GetNet48(detection.Versions).IsInstalled);
-        Assert.Contains(detection.Versions, v => v.Major == 4 && v.Build == 472 && v.IsInstalled && v.IsCompliant);
+        Assert.Contains(detection.Versions, v => v.Major == 4 && v.Build == 472 && v.Minor == 72 && v.IsInstalled && v.IsCompliant);
 
         var issue = Assert.Single(DotNetRuntimeHelper.CreateIssues(detection));
         Assert.Equal(IssueCategory.DotNetOutdated, issue.Category);

@@ -12,10 +12,10 @@ public class DllScannerService : IDllScannerService
     // Cache system paths to avoid repeated environment queries
     private static readonly string System32Path = Environment.GetFolderPath(Environment.SpecialFolder.System);
     /// <summary>
-    /// SysWOW64 is a fixed path rather than derived from the Windows folder, so a system installed
-    /// elsewhere makes every SysWOW64 lookup miss and fall through to System32.
+    /// SysWOW64 is taken from the system, so a Windows installed on another drive or folder is
+    /// found as well.
     /// </summary>
-    private static readonly string SysWow64Path = @"C:\Windows\SysWOW64";
+    private static readonly string SysWow64Path = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
     /// <summary>
     /// Gates the SysWOW64 lookup; on a 32-bit OS only System32 is ever checked.
     /// </summary>
@@ -29,7 +29,7 @@ public class DllScannerService : IDllScannerService
         // User interface
         "user32.dll", "gdi32.dll",
         // Core C runtime
-        "msvcrt.dll", "msvcp.dll",
+        "msvcrt.dll", "msvcp60.dll",
         // Security and system services
         "advapi32.dll", "shell32.dll",
         // System services
@@ -48,10 +48,10 @@ public class DllScannerService : IDllScannerService
     private static readonly HashSet<string> _wow64Dlls = new(StringComparer.OrdinalIgnoreCase)
     {
         // Core Runtime (32-bit versions)
-        "msvcp.dll", "msvcr90.dll",
+        "msvcp60.dll", "msvcr90.dll",
         "msvcr100.dll", "msvcr110.dll", "msvcr120.dll",
-        // MSVC Runtime (140+ versions) - 32-bit
-        "msvcp140.dll", "vcruntime140.dll", "vcruntime140_1.dll", "concrt140.dll",
+        // MSVC Runtime (140+ versions) - 32-bit; vcruntime140_1.dll ships for x64 only
+        "msvcp140.dll", "vcruntime140.dll", "concrt140.dll",
         // Legacy versions (120)
         "msvcp120.dll", "msvcp110.dll",
         "msvcrt.dll"
@@ -103,22 +103,20 @@ public class DllScannerService : IDllScannerService
 
             bool found = false;
             string? foundPath = null;
+            bool wowMissing = false;
 
             // On 64-bit systems, check both System32 and SysWOW64
             if (Is64BitOS && _wow64Dlls.Contains(dll))
             {
                 // Check SysWOW64 first (32-bit DLLs)
                 var wowPath = Path.Combine(SysWow64Path, dll);
-                // A hit in SysWOW64 alone counts as found, even if the System32 copy is missing.
-                if (File.Exists(wowPath))
-                {
-                    found = true;
-                    foundPath = wowPath;
-                }
+                // The 32-bit copy must be in SysWOW64 and the 64-bit copy in System32, so a miss
+                // here reports the DLL missing whatever System32 holds.
+                wowMissing = !File.Exists(wowPath);
             }
 
-            // Check System32 (64-bit DLLs or fallback)
-            if (!found)
+            // Check System32 (64-bit DLLs, or the only copy on a 32-bit system)
+            if (!wowMissing)
             {
                 var systemPath = Path.Combine(System32Path, dll);
                 if (File.Exists(systemPath))
@@ -128,15 +126,15 @@ public class DllScannerService : IDllScannerService
                 }
             }
 
-            // Only DLLs present in neither directory are reported, each once with Critical
-            // severity.
+            // A DLL missing from System32, or from SysWOW64 where both copies are needed, is
+            // reported once with Critical severity.
             if (!found)
             {
                 // Critical DLLs should never be missing
                 issues.Add(new SystemIssue
                 {
                     Title = $"Critical DLL Missing: {dll}",
-                    Description = $"The critical system DLL {dll} is missing from both System32 and SysWOW64",
+                    Description = $"The critical system DLL {dll} is missing from System32 or SysWOW64",
                     Severity = IssueSeverity.Critical,
                     Category = IssueCategory.DllMissing,
                     AffectedComponent = dll,

@@ -75,13 +75,14 @@ public class DotNetDetectionService : IDotNetDetectionService
                     // The dictionary is keyed by raw Release numbers such as 528040, never by
                     // these 452..481 keys, so in practice only the version comparison decides;
                     // e.g. a 4.7.2 install marks 4.5.2 through 4.7.2 installed and 4.8 not.
+                    // The minor number comes from the entry's release value, not from its key.
                     var isInstalled = installedVersions.ContainsKey(release) ||
                         (highestInstalledRelease != null && highestInstalledRelease >= minVersion);
 
                     var version = new DotNetVersion
                     {
                         Major = 4,
-                        Minor = GetMinorVersion(release),
+                        Minor = GetMinorVersion(int.Parse(releaseValue)),
                         Build = release, // Use release as build for display
                         MinimumRequiredVersion = minVersion,
                         InstalledVersion = isInstalled ? highestInstalledRelease : null,
@@ -307,12 +308,13 @@ public class DotNetDetectionService : IDotNetDetectionService
     /// </summary>
     private static Version? GetVersionFromRelease(int release)
     {
-        // Use >= comparisons to handle unknown future release numbers correctly.
-        if (release >= 528040)
+        // Use >= comparisons to handle unknown future release numbers correctly. Each bound is
+        // the lowest Release value that version writes on any Windows release.
+        if (release >= 533320)
         {
             return new Version(4, 8, 1);
         }
-        if (release >= 483709)
+        if (release >= 528040)
         {
             return new Version(4, 8, 0);
         }
@@ -324,25 +326,33 @@ public class DotNetDetectionService : IDotNetDetectionService
         {
             return new Version(4, 7, 1);
         }
-        if (release >= 460805)
+        if (release >= 460798)
         {
             return new Version(4, 7, 0);
         }
-        if (release >= 394806)
+        if (release >= 394802)
         {
             return new Version(4, 6, 2);
         }
-        if (release >= 394802)
+        if (release >= 394254)
         {
             return new Version(4, 6, 1);
         }
-        if (release >= 379893)
+        if (release >= 393295)
         {
             return new Version(4, 6, 0);
         }
-        if (release >= 378389)
+        if (release >= 379893)
         {
             return new Version(4, 5, 2);
+        }
+        if (release >= 378675)
+        {
+            return new Version(4, 5, 1);
+        }
+        if (release >= 378389)
+        {
+            return new Version(4, 5, 0);
         }
 
         return null;

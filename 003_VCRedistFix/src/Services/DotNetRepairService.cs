@@ -90,7 +90,9 @@ public class DotNetRepairService : IDotNetRepairService
             if (!installResult.Success)
             {
                 // On install failure the 3.5 repair count and restart flag already gathered are
-                // dropped.
+                // kept, so the caller still learns of a pending restart.
+                installResult.RestartRequired |= result.RestartRequired;
+                installResult.RepairedComponents += result.RepairedComponents;
                 return installResult;
             }
             result.RepairedComponents += installResult.RepairedComponents;

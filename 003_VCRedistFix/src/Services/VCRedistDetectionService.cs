@@ -27,7 +27,7 @@ namespace VCRedistFix.Services
             // On a 32-bit OS there is no separate WOW64 folder, so x86 lookups fall back to
             // System32.
             _sysWow64Path = _is64Bit 
-                ? @"C:\Windows\SysWOW64" 
+                ? Environment.GetFolderPath(Environment.SpecialFolder.SystemX86)
                 : _system32Path;
         }
 
@@ -280,12 +280,12 @@ namespace VCRedistFix.Services
                 2010 => "msvcr100.dll",
                 2012 => "msvcr110.dll",
                 2013 => "msvcr120.dll",
-                2015 => "msvcr140.dll",
-                2017 => "msvcr140.dll",
-                2019 => "msvcr140.dll",
-                2022 => "msvcr140.dll",
-                2026 => "msvcr140.dll",
-                _ => "msvcr140.dll"
+                2015 => "vcruntime140.dll",
+                2017 => "vcruntime140.dll",
+                2019 => "vcruntime140.dll",
+                2022 => "vcruntime140.dll",
+                2026 => "vcruntime140.dll",
+                _ => "vcruntime140.dll"
             };
             
             // The x64 DLL lives in the native System32 folder. The x86 DLL lives in SysWOW64 on a
