@@ -127,4 +127,23 @@ public sealed class MainViewModelTests : IAsyncLifetime
         _main.NavigateToCommand.Execute("DllRepair");
         Assert.Same(_main.DllRepairViewModel, _main.CurrentView);
     }
+
+    [Fact]
+    public async Task A_failed_scanning_page_returns_to_the_dashboard_and_unlocks_navigation()
+    {
+        _main.ScanningViewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ScanningViewModel.CurrentPhase))
+            {
+                throw new InvalidOperationException("进度页出错");
+            }
+        };
+
+        await _main.RunScanCommand.ExecuteAsync(null);
+
+        Assert.False(_main.IsScanningViewActive);
+        Assert.Same(_main.DashboardViewModel, _main.CurrentView);
+        _main.NavigateToCommand.Execute("DllRepair");
+        Assert.Same(_main.DllRepairViewModel, _main.CurrentView);
+    }
 }

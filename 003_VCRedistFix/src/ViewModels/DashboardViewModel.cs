@@ -744,7 +744,7 @@ public partial class DashboardViewModel : ObservableObject
         var cppCount = CountIssues(result, IssueCategory.VCRedistMissing, IssueCategory.VCRedistOutdated);
         var dllCount = CountIssues(result, IssueCategory.DllMissing, IssueCategory.DllCorrupt, IssueCategory.SystemFileCorrupt);
         var directXCount = CountIssues(result, IssueCategory.DirectXMissing, IssueCategory.DirectXOutdated);
-        var dotNetCount = CountIssues(result, IssueCategory.DotNetMissing, IssueCategory.DotNetOutdated);
+        var dotNetCount = CountIssues(result, IssueCategory.DotNetMissing, IssueCategory.DotNetOutdated, IssueCategory.DotNetCoreMissing);
         // This total adds the same counts the incremental rescan accumulates, so VC++ issues are
         // counted under both runtime and C++.
         var overviewCount =
@@ -863,10 +863,10 @@ public partial class DashboardViewModel : ObservableObject
         // by severity, then by title.
         var normalizedIssues = FilterResultPanelIssues(issueItems, SelectedCoverageName)
             .OrderByDescending(item => item.IsSummary && item.JunkFileCategory is not null)
-            .ThenByDescending(item => GetSeverityWeight(item.Severity))
             .ThenBy(item => item.IsSummary && item.JunkFileCategory is not null
                 ? (int)item.JunkFileCategory.Value
                 : int.MaxValue)
+            .ThenByDescending(item => GetSeverityWeight(item.Severity))
             .ThenBy(item => item.Title)
             .ToList();
 
@@ -875,6 +875,14 @@ public partial class DashboardViewModel : ObservableObject
         // from the number of rows, for example when summary rows stand in for many junk files.
         ResultIssueCount = _scanPreviewCounts.TryGetValue(SelectedCoverageName, out var count) ? count : normalizedIssues.Count;
         HasResultIssues = normalizedIssues.Count > 0;
+        // The selected category's scan status can change without a selection change, for example
+        // when the stage that is already selected finishes, so the banner is raised again here.
+        OnPropertyChanged(nameof(SelectedScanStatus));
+        OnPropertyChanged(nameof(SelectedScanStatusMessage));
+        OnPropertyChanged(nameof(ShowScanAvailabilityState));
+        OnPropertyChanged(nameof(ScanAvailabilityTitle));
+        OnPropertyChanged(nameof(ScanAvailabilityDescription));
+        OnPropertyChanged(nameof(ShowResultEmptyState));
     }
 
     partial void OnIsScanningChanged(bool value)

@@ -292,6 +292,8 @@ public partial class DllRepairViewModel : ObservableObject
             // goes to the log.
             Log.Error(ex, "[DLL SCAN] Scan failed");
             StatusMessage = $"扫描失败: {ex.Message}";
+            LastScanTime = "尚未扫描";
+            ScanProgress = 0;
         }
         finally
         {

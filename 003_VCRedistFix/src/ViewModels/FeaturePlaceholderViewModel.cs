@@ -465,8 +465,8 @@ namespace VCRedistFix.ViewModels
             // their category never affects the order.
             foreach (var issue in sourceIssues
                          .OrderByDescending(item => item.IsSummary && item.JunkFileCategory.HasValue)
-                         .ThenByDescending(item => GetSeverityWeight(item.Severity))
                          .ThenBy(item => item.IsSummary && item.JunkFileCategory.HasValue ? (int)item.JunkFileCategory.Value : int.MaxValue)
+                         .ThenByDescending(item => GetSeverityWeight(item.Severity))
                          .ThenBy(item => item.Title))
             {
                 ResultIssues.Add(issue);

@@ -11,6 +11,7 @@ namespace VCRedistFix.ViewModels;
 public partial class InstallationViewModel : ObservableObject
 {
     private readonly IVCRedistInstallationService _vcRedistInstaller;
+    private CancellationTokenSource? _installCancellation;
     
     [ObservableProperty]
     private bool _isInstalling;
@@ -39,6 +40,8 @@ public partial class InstallationViewModel : ObservableObject
         if (versions == null || !versions.Any() || IsInstalling)
             return;
         
+        using var cancellation = new CancellationTokenSource();
+        _installCancellation = cancellation;
         try
         {
             IsInstalling = true;
@@ -69,7 +72,7 @@ public partial class InstallationViewModel : ObservableObject
                     CurrentOperation = status;
                 });
                 
-                var result = await _vcRedistInstaller.InstallAsync(version, progress);
+                var result = await _vcRedistInstaller.InstallAsync(version, progress, cancellation.Token);
                 
                 // A failed result is recorded and the loop goes on; only an exception stops the
                 // remaining packages.
@@ -93,10 +96,17 @@ public partial class InstallationViewModel : ObservableObject
         {
             Log.Error(ex, "Installation failed");
             CurrentOperation = $"Installation failed: {ex.Message}";
+            // The package that threw is marked failed rather than left in progress.
+            if (Tasks.LastOrDefault() is { Status: TaskStatus.InProgress } current)
+            {
+                current.Status = TaskStatus.Failed;
+                current.ErrorMessage = ex.Message;
+            }
         }
         finally
         {
-            // Runs even after an exception, so the commands become usable again.
+            // Runs even after an exception or a cancellation, so the commands become usable again.
+            _installCancellation = null;
             IsInstalling = false;
         }
     }
@@ -125,8 +135,9 @@ public partial class InstallationViewModel : ObservableObject
         if (!IsInstalling)
             return;
         
+        // The running loop stops and clears IsInstalling itself, so no second run starts beside it.
         CurrentOperation = "Cancelling...";
-        IsInstalling = false;
+        _installCancellation?.Cancel();
     }
     
     [RelayCommand]

@@ -229,10 +229,10 @@ namespace VCRedistFix.ViewModels
         [RelayCommand]
         private void ToggleSettings()
         {
-            // Settings can be toggled only when no page is scanning or repairing, the same busy
-            // rule NavigateTo uses.
+            // Settings can be toggled only when navigation is enabled and no page is scanning or
+            // repairing, the same busy rule NavigateTo uses.
             if (_isNavigating) return;
-            if (IsScanningViewActive || DashboardViewModel.IsScanning || DllRepairViewModel.IsScanning ||
+            if (!IsNavigationEnabled || IsScanningViewActive || DashboardViewModel.IsScanning || DllRepairViewModel.IsScanning ||
                 DllRepairViewModel.IsRepairing || RuntimeRepairViewModel.IsScanning || RuntimeRepairViewModel.IsRepairing ||
                 ErrorCodeRepairViewModel.IsScanning || ErrorCodeRepairViewModel.IsRepairing ||
                 GameRepairViewModel.IsScanning)
@@ -311,6 +311,7 @@ namespace VCRedistFix.ViewModels
                     LastScanResult = result;
                 }
 
+                StatusMessage = DashboardViewModel.ScanStatus;
                 // Navigation comes back only after both scan phases have finished. On failure the
                 // catch block re-enables it instead.
                 IsNavigationEnabled = true;
@@ -319,6 +320,11 @@ namespace VCRedistFix.ViewModels
             {
                 Log.Error(ex, "Error in RunScanAsync");
                 StatusMessage = $"扫描失败: {ex.Message}";
+                // A failure on the scanning page must not leave it shown and locked.
+                IsScanningViewActive = false;
+                CurrentViewName = "Dashboard";
+                CurrentView = DashboardViewModel;
+                UpdateNavigationSelection(CurrentViewName);
                 IsNavigationEnabled = true;
             }
             finally

@@ -144,6 +144,9 @@ public partial class RepairingViewModel : ObservableObject
                 ? "修复流程已执行，部分项目未通过复检"
                 : "修复完成，所有处理项均已复检确认";
             CurrentAioOutput = BuildCompletionSummary(unresolvedIssues);
+            // The steps have changed the outcomes and IsFixed flags both computed properties read.
+            OnPropertyChanged(nameof(NeedsRestart));
+            OnPropertyChanged(nameof(HasVerifiedRepairResult));
 
             // RepairCompleted fires only when every issue that needs verification is fixed.
             // Otherwise the summary stays on screen and the event is not raised.

@@ -549,6 +549,8 @@ public partial class RuntimeRepairViewModel : ObservableObject
         {
             Serilog.Log.Error(ex, "[RUNTIME SCAN] Scan failed");
             StatusMessage = "扫描失败: " + ex.Message;
+            LastScanTime = "尚未扫描";
+            ScanProgress = 0;
         }
         finally
         {
@@ -597,16 +599,17 @@ public partial class RuntimeRepairViewModel : ObservableObject
             ScanProgress = 100;
             LastScanTime = $"最近一次扫描：{DateTime.Now:yyyy-MM-dd HH:mm}";
             CurrentScanTarget = "依赖检测完成";
-            // The message reports the total issue count, but repairability is judged by runtime
-            // categories only.
+            // Both the message's count and repairability are judged by runtime categories only.
             StatusMessage = HasRepairableIssues
-                ? $"真实检测发现 {Issues.Count} 个可处理的运行库问题。"
+                ? $"真实检测发现 {Issues.Count(IsRuntimeIssueVerifiedByRescan)} 个可处理的运行库问题。"
                 : "真实检测未发现可自动修复的运行库问题。";
         }
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "[RUNTIME SCAN] Dependency-only scan failed");
             StatusMessage = "运行库检测失败：" + ex.Message;
+            LastScanTime = "尚未扫描";
+            ScanProgress = 0;
         }
         finally
         {
@@ -886,12 +889,16 @@ public partial class RuntimeRepairViewModel : ObservableObject
             var stillPresent = verifyIssues.Any(item => item.Title == issue.Title);
             var wasFixed = issue.IsFixed;
             // The rescan decides the final state, which can reverse an earlier MarkIssuesFixed.
-            // RepairedCount only grows on a transition from unfixed to fixed, so a fix is never
-            // counted twice.
+            // RepairedCount grows on a transition from unfixed to fixed and shrinks on the
+            // reverse, so a fix is never counted twice and a reversed one is not counted.
             issue.IsFixed = !stillPresent;
             if (!wasFixed && issue.IsFixed)
             {
                 RepairedCount++;
+            }
+            else if (wasFixed && !issue.IsFixed)
+            {
+                RepairedCount--;
             }
         }
     }

@@ -58,12 +58,14 @@ public partial class ScanResultsViewModel : ObservableObject
         // The IsRepairing check stops a second repair from starting while one runs.
         if (issue == null || IsRepairing) return;
 
+        // IsRepairing is set before authorization is asked, so while the prompt is open no other
+        // repair command passes the guard; a refusal clears it again.
+        IsRepairing = true;
         var owner = System.Windows.Application.Current?.MainWindow;
-        // Authorization is asked before IsRepairing is set, so while the prompt is open another
-        // repair command can still pass the guard.
         if (!await _authorizationFlowService.EnsureAuthorizedAsync(owner))
         {
             Log.Information("[SCAN RESULTS] Repair cancelled because device is not authorized");
+            IsRepairing = false;
             return;
         }
 
@@ -101,10 +103,12 @@ public partial class ScanResultsViewModel : ObservableObject
         // Empty list returns without asking for authorization.
         if (Issues.Count == 0 || IsRepairing) return;
 
+        IsRepairing = true;
         var owner = System.Windows.Application.Current?.MainWindow;
         if (!await _authorizationFlowService.EnsureAuthorizedAsync(owner))
         {
             Log.Information("[SCAN RESULTS] Repair all cancelled because device is not authorized");
+            IsRepairing = false;
             return;
         }
 
@@ -146,10 +150,12 @@ public partial class ScanResultsViewModel : ObservableObject
     {
         if (version == null || IsRepairing) return;
 
+        IsRepairing = true;
         var owner = System.Windows.Application.Current?.MainWindow;
         if (!await _authorizationFlowService.EnsureAuthorizedAsync(owner))
         {
             Log.Information("[SCAN RESULTS] VC redist fix cancelled because device is not authorized");
+            IsRepairing = false;
             return;
         }
 

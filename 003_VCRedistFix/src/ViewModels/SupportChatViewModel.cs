@@ -173,6 +173,12 @@ public sealed partial class SupportChatViewModel : ObservableObject
         catch (Exception exception)
         {
             LastErrorText = "发送失败：" + GetDisplayMessage(exception);
+            // Failures after the message is queued are kept on the message for retry; one before
+            // it, such as a conversation that cannot be created, gives the text back to the input.
+            if (string.IsNullOrEmpty(MessageText))
+            {
+                MessageText = text;
+            }
         }
         finally
         {

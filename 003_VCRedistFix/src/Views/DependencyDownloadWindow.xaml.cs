@@ -148,10 +148,10 @@ public partial class DependencyDownloadWindow : Window, INotifyPropertyChanged
 
         Left = _ownerWindow.Left;
         Top = _ownerWindow.Top;
-        // Takes the larger of the actual and requested sizes, since ActualWidth is 0 before layout
-        // and Width may be NaN.
-        Width = Math.Max(_ownerWindow.ActualWidth, _ownerWindow.Width);
-        Height = Math.Max(_ownerWindow.ActualHeight, _ownerWindow.Height);
+        // Takes the larger of the actual and requested sizes, since ActualWidth is 0 before layout;
+        // a requested size that was never set (NaN) counts as 0.
+        Width = Math.Max(_ownerWindow.ActualWidth, double.IsNaN(_ownerWindow.Width) ? 0 : _ownerWindow.Width);
+        Height = Math.Max(_ownerWindow.ActualHeight, double.IsNaN(_ownerWindow.Height) ? 0 : _ownerWindow.Height);
     }
 
     private static Geometry CreateArcGeometry(double progress)
