@@ -71,7 +71,6 @@ public partial class ScanResultsViewModel : ObservableObject
 
         try
         {
-            IsRepairing = true;
             RepairStatus = $"Repairing: {issue.Title}";
 
             // Progress reports overwrite the status text until the final message replaces it.
@@ -114,8 +113,6 @@ public partial class ScanResultsViewModel : ObservableObject
 
         try
         {
-            IsRepairing = true;
-
             var fixedCount = 0;
             // Skips issues already fixed and those without a suggested fix; failures are counted
             // as unfixed, not thrown.
@@ -161,7 +158,6 @@ public partial class ScanResultsViewModel : ObservableObject
 
         try
         {
-            IsRepairing = true;
             RepairStatus = $"Fixing: {version.DisplayName}";
 
             // Builds a temporary issue from the runtime version: Missing maps to install, anything
