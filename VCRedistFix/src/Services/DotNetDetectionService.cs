@@ -66,32 +66,32 @@ public class DotNetDetectionService : IDotNetDetectionService
                 var installedVersions = v4Versions.Value!;
                 // The dictionary holds at most one entry (the single Release value), so this is
                 // that version or null when nothing was found.
-                var highestInstalledRelease = installedVersions.Values.FirstOrDefault();
+                var highestInstalledVersion = installedVersions.Values.FirstOrDefault();
 
                 // Map registry values to actual .NET versions
-                foreach (var (release, versionInfo) in DotNetReleases)
+                foreach (var (versionKey, versionInfo) in DotNetReleases)
                 {
                     var (releaseValue, minVersion) = versionInfo;
                     // The dictionary is keyed by raw Release numbers such as 528040, never by
                     // these 452..481 keys, so in practice only the version comparison decides;
                     // e.g. a 4.7.2 install marks 4.5.2 through 4.7.2 installed and 4.8 not.
                     // The minor number comes from the entry's release value, not from its key.
-                    var isInstalled = installedVersions.ContainsKey(release) ||
-                        (highestInstalledRelease != null && highestInstalledRelease >= minVersion);
+                    var isInstalled = installedVersions.ContainsKey(versionKey) ||
+                        (highestInstalledVersion != null && highestInstalledVersion >= minVersion);
 
                     var version = new DotNetVersion
                     {
                         Major = 4,
                         Minor = GetMinorVersion(int.Parse(releaseValue)),
-                        Build = release, // Use release as build for display
+                        Build = versionKey, // Use the table key as build for display
                         MinimumRequiredVersion = minVersion,
-                        InstalledVersion = isInstalled ? highestInstalledRelease : null,
+                        InstalledVersion = isInstalled ? highestInstalledVersion : null,
                         Status = isInstalled ? InstallationStatus.Installed : InstallationStatus.NotInstalled
                     };
 
                     versions.Add(version);
                     Log.Debug("[SCAN] .NET 4.{Minor}: IsInstalled={IsInstalled}, InstalledVersion={InstalledVersion}",
-                        version.Minor, isInstalled, highestInstalledRelease);
+                        version.Minor, isInstalled, highestInstalledVersion);
                 }
 
                 // Check .NET 3.5 (WCF/WPF)
@@ -151,7 +151,7 @@ public class DotNetDetectionService : IDotNetDetectionService
         {
             // Each minor maps to the first release of that line, so DetectVersionAsync(4, 8)
             // returns the 4.8 entry, not 4.8.1.
-            int targetRelease = minor switch
+            int targetKey = minor switch
             {
                 5 => 452,
                 6 => 460,  // Original 4.6 release version
@@ -160,10 +160,10 @@ public class DotNetDetectionService : IDotNetDetectionService
                 _ => 0
             };
 
-            if (targetRelease > 0)
+            if (targetKey > 0)
             {
                 // Matches on Build because the table key was stored there.
-                return versions.FirstOrDefault(v => v.Major == 4 && v.Build == targetRelease);
+                return versions.FirstOrDefault(v => v.Major == 4 && v.Build == targetKey);
             }
         }
 
@@ -391,8 +391,8 @@ public class DotNetDetectionService : IDotNetDetectionService
             // Only DWORD 0 or 1 are accepted; any other number or type is unavailable.
             return key.GetValue("Install") switch
             {
-                int installValue and 1 => RegistryReadResult<bool>.Available(true),
-                int installValue and 0 => RegistryReadResult<bool>.Available(false),
+                1 => RegistryReadResult<bool>.Available(true),
+                0 => RegistryReadResult<bool>.Available(false),
                 null => RegistryReadResult<bool>.Unavailable(
                     ".NET Framework 3.5 注册表缺少 Install 值，无法确认安装状态。"),
                 _ => RegistryReadResult<bool>.Unavailable(

@@ -119,7 +119,7 @@ internal sealed partial class PeModuleReader : IDisposable
 
         // 24 bytes is the 4-byte signature plus the 20-byte COFF header. Both must lie inside the
         // file before any field of them is read.
-        if (!TryAddOffset(ntOffset, 24, out var optionalHeaderEnd) || optionalHeaderEnd > _stream.Length
+        if (!TryAddOffset(ntOffset, 24, out var coffHeaderEnd) || coffHeaderEnd > _stream.Length
             || !TryReadUInt32(ntOffset, out var ntSignature) || ntSignature != 0x00004550)
         {
             failure = "PE 头偏移越界或签名无效。";
@@ -138,7 +138,7 @@ internal sealed partial class PeModuleReader : IDisposable
         }
 
         if (numberOfSections == 0 || numberOfSections > MaxSectionCount
-            || sizeOfOptionalHeader < MaxSectionCount || sizeOfOptionalHeader > MaxOptionalHeaderSize)
+            || sizeOfOptionalHeader < 96 || sizeOfOptionalHeader > MaxOptionalHeaderSize)
         {
             failure = "section 数量或 Optional Header 大小超出安全范围。";
             return false;
@@ -147,8 +147,8 @@ internal sealed partial class PeModuleReader : IDisposable
         var optionalHeaderOffset = ntOffset + 24L;
         // The section table follows the optional header at 40 bytes per entry. For example, 5
         // sections need 200 bytes after the optional header.
-        if (!TryAddOffset(optionalHeaderOffset, sizeOfOptionalHeader, out var optionalHeaderEndLocal)
-            || !TryAddOffset(optionalHeaderEndLocal, numberOfSections * 40L, out var sectionTableEnd)
+        if (!TryAddOffset(optionalHeaderOffset, sizeOfOptionalHeader, out var optionalHeaderEnd)
+            || !TryAddOffset(optionalHeaderEnd, numberOfSections * 40L, out var sectionTableEnd)
             || sectionTableEnd > _stream.Length)
         {
             failure = "Optional Header 或 section 表越界。";
@@ -157,7 +157,7 @@ internal sealed partial class PeModuleReader : IDisposable
 
         // The whole optional header is read once, and later fields are taken from this buffer with
         // bounds-checked reads.
-        var optionalHeader = new byte[(int)sizeOfOptionalHeader];
+        var optionalHeader = new byte[sizeOfOptionalHeader];
         if (!TryReadBytes(optionalHeaderOffset, optionalHeader)
             || !TryReadUInt16(optionalHeader, 0, out var optionalMagic)
             || optionalMagic is not (0x10B or 0x20B))
@@ -191,7 +191,7 @@ internal sealed partial class PeModuleReader : IDisposable
         _sections.Clear();
         for (var index = 0; index < numberOfSections; index++)
         {
-            var sectionOffset = optionalHeaderEndLocal + (index * 40L);
+            var sectionOffset = optionalHeaderEnd + (index * 40L);
             if (!TryReadUInt32(sectionOffset + 8, out var virtualSize)
                 || !TryReadUInt32(sectionOffset + 12, out var virtualAddress)
                 || !TryReadUInt32(sectionOffset + 16, out var rawSize)
@@ -424,7 +424,7 @@ internal sealed partial class PeModuleReader : IDisposable
     /// </summary>
     private bool TryReadBytes(long offset, byte[] buffer)
     {
-        if (offset < 0 || offset + (uint)buffer.Length > _stream.Length)
+        if (offset < 0 || offset + buffer.Length > _stream.Length)
         {
             return false;
         }

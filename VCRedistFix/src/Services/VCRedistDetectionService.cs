@@ -54,7 +54,7 @@ namespace VCRedistFix.Services
                             continue;
                         }
                         
-                        // DetectVersion never returns null in the code shown, so every year and
+                        // DetectVersion never returns null, so every year and
                         // architecture pair ends up in the list, including missing ones.
                         var version = DetectVersion(year, arch);
                         if (version != null)
@@ -290,8 +290,8 @@ namespace VCRedistFix.Services
             
             // The x64 DLL lives in the native System32 folder. The x86 DLL lives in SysWOW64 on a
             // 64-bit OS.
-            var wowPath = normalizedArch == "x64" ? _system32Path : _sysWow64Path;
-            return Path.Combine(wowPath, dllName);
+            var systemDirectory = normalizedArch == "x64" ? _system32Path : _sysWow64Path;
+            return Path.Combine(systemDirectory, dllName);
         }
 
         private string GetProductCode(int year, string arch, string type)

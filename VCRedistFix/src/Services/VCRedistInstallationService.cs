@@ -50,7 +50,7 @@ namespace VCRedistFix.Services
             
             // From 2012 on, the additional MSI is installed after the minimum one. If it is absent
             // it is skipped silently, and its failure turns the overall result into a failure.
-            if ((int)version.Year >= 2012)
+            if (version.Year >= VCRedistYear.VC2012)
             {
                 var addPath = GetAdditionalMsiPath(version);
                 if (!string.IsNullOrEmpty(addPath) && File.Exists(addPath))
@@ -87,7 +87,7 @@ namespace VCRedistFix.Services
             
             var result = await MsiHelper.RepairMsiAsync(msiPath, progress, cancellationToken);
             
-            if ((int)version.Year >= 2012)
+            if (version.Year >= VCRedistYear.VC2012)
             {
                 var addPath = GetAdditionalMsiPath(version);
                 if (!string.IsNullOrEmpty(addPath) && File.Exists(addPath))
@@ -162,13 +162,13 @@ namespace VCRedistFix.Services
             
             // For years before 2012, both candidate names come out the same, because
             // GetMsiFileName ignores the type for those years.
-            var possibleNames = new[] 
+            var candidatePaths = new[] 
             {
                 Path.Combine(_resourcesPath, year.ToString(), arch, GetMsiFileName(year, arch, "min")),
                 Path.Combine(_resourcesPath, year.ToString(), arch, GetMsiFileName(year, arch, ""))
             };
             
-            foreach (var path in possibleNames)
+            foreach (var path in candidatePaths)
             {
                 if (File.Exists(path))
                 {
@@ -183,7 +183,7 @@ namespace VCRedistFix.Services
 
         private string? GetAdditionalMsiPath(VCRedistVersion version)
         {
-            if ((int)version.Year < 2012) return null;
+            if (version.Year < VCRedistYear.VC2012) return null;
             
             var year = (int)version.Year;
             var arch = version.Architecture == Architecture.X64 ? "x64" : "x86";

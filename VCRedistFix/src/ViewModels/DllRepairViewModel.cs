@@ -376,7 +376,7 @@ public partial class DllRepairViewModel : ObservableObject
                     RepairProgress = Math.Max(RepairProgress, systemProgress);
                 }
             }
-            RepairProgress = StageTransitionDelayMs;
+            RepairProgress = 60;
 
             if (directXIssues.Count > 0)
             {
