@@ -1,7 +1,3 @@
-using PaymentClient.CSharp;
-using PaymentService.Contracts;
-using System.Text.Json;
-
 namespace VCRedistFix.Services;
 
 /// <summary>

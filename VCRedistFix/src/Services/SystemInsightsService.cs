@@ -842,7 +842,7 @@ public class SystemInsightsService : ISystemInsightsService
         var rows = JunkCategories.Select(category =>
         {
             var list = items[category];
-            var row = new SystemIssue
+            return new SystemIssue
             {
                 Title = $"{results[category].CategoryDisplayName}：{list.Count} 个文件",
                 Description = $"共 {FormatSize(list.Sum(item => item.LengthBytes ?? 0))}。" + category switch
@@ -860,7 +860,6 @@ public class SystemInsightsService : ISystemInsightsService
                 IsSummary = true,
                 JunkFileCategory = category
             };
-            return row;
         }).ToList();
 
         return new SystemInsightDetails(

@@ -1,14 +1,3 @@
-using System.Security.Principal;
-using System.Text.Json;
-using System.Windows;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
-using PaymentService.Contracts;
-using QRCoder;
-using VCRedistFix.Models;
-using VCRedistFix.Services;
-
 namespace VCRedistFix.ViewModels;
 
 /// <summary>

@@ -478,8 +478,7 @@ public sealed partial class SupportTicketsViewModel : ObservableObject
             Filter = "图片文件|*.jpg;*.jpeg;*.png;*.gif;*.webp;*.bmp;*.tif;*.tiff;*.ico;*.svg;*.avif;*.heic;*.heif|所有文件|*.*"
         };
 
-        var result = openFileDialog.ShowDialog();
-        if (result != true)
+        if (openFileDialog.ShowDialog() != true)
         {
             return;
         }
@@ -808,8 +807,7 @@ public sealed partial class SupportTicketsViewModel : ObservableObject
                 hasClientMessage = true;
             }
 
-            var mapped = MapTicketMessage(ticket, message, isFirstClientMessage);
-            result.Add(mapped);
+            result.Add(MapTicketMessage(ticket, message, isFirstClientMessage));
         }
 
         return result;

@@ -97,8 +97,7 @@ public partial class DependencyDownloadWindow : Window, INotifyPropertyChanged
         while (stopwatch.ElapsedMilliseconds < durationMs)
         {
             // Example: 2000 ms elapsed of 5000 ms gives 40.
-            var progress = stopwatch.ElapsedMilliseconds / (double)durationMs * 100;
-            Progress = progress;
+            Progress = stopwatch.ElapsedMilliseconds / (double)durationMs * 100;
             await Task.Delay(55);
         }
 
