@@ -41,7 +41,7 @@ public sealed class PaymentServiceClient
         var request = new InitializeClientSessionRequest
         {
             AppCode = _credentials!.AppCode,
-            ProductCode = _credentials.ProductCode!,
+            ProductCode = _credentials.ProductCode,
             ChannelCode = _credentials.ChannelCode,
             InstallId = _credentials.InstallId,
             DeviceId = _credentials.DeviceId,
